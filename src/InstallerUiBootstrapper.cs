@@ -9,6 +9,8 @@ using Ralnelix.Hub.Bootstrap.UI.ViewModel;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using Application = System.Windows.Application;
 
+[assembly: BootstrapperApplication(typeof(Ralnelix.Hub.Bootstrap.UI.InstallerUiBootstrapper))]
+
 namespace Ralnelix.Hub.Bootstrap.UI
 {
     /// <summary>

@@ -42,4 +42,13 @@ namespace Ralnelix.Hub.Bootstrap.UI.Utils
         HigherVersion,
         LowerVersion
     }
+
+    /// <summary>
+    /// Names of the numeric engine variables that Run sets from the command line.
+    /// </summary>
+    public enum Variables
+    {
+        CheckUpdates,
+        ShowUpdatesScreen
+    }
 }

@@ -1,5 +1,5 @@
 using Ralnelix.Hub.Bootstrap.UI.Utils;
-using DevExpress.Mvvm;
+using Mvvm;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using System;
 using System.Collections.ObjectModel;
