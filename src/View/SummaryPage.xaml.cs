@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace Ralnelix.Hub.Bootstrap.UI.View
+{
+    public partial class SummaryPage : UserControl
+    {
+        public SummaryPage()
+        {
+            InitializeComponent();
+        }
+    }
+}
