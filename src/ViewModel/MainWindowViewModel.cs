@@ -384,6 +384,7 @@ namespace Ralnelix.Hub.Bootstrap.UI.ViewModel
                 _currentPageIndex = value;
                 OnPropertyChanged(() => CurrentPageIndex);
                 OnPropertyChanged(() => CurrentWizardPageType);
+                OnPropertyChanged(() => IsBack);
             }
         }
 
@@ -394,6 +395,7 @@ namespace Ralnelix.Hub.Bootstrap.UI.ViewModel
             {
                 _licenseTermsAccepted = value;
                 OnPropertyChanged(() => LicenseTermsAccepted);
+                _nextCommand.RaiseCanExecuteChanged();
             }
         }
 
@@ -498,6 +500,7 @@ namespace Ralnelix.Hub.Bootstrap.UI.ViewModel
                 _bootStrapper.Engine.StringVariables["INSTALLFOLDER"] =
                     ApplicationInstallPath;
                 OnPropertyChanged(() => ApplicationInstallPath);
+                _nextCommand.RaiseCanExecuteChanged();
             }
         }
 
