@@ -50,15 +50,15 @@ namespace BurnHost
         private static Command BuildCommand(string[] args)
         {
             var burnSwitches = new[] { "uninstall", "layout", "quiet", "passive" };
-            var given = args.ToLookup(a => burnSwitches.Contains(a.TrimStart('-', '/').ToLowerInvariant()));
-            bool Has(string name) => given[true].Any(a => a.TrimStart('-', '/').ToLowerInvariant() == name);
+            string SwitchName(string arg) => arg.TrimStart('-', '/').ToLowerInvariant();
+            bool Has(string name) => args.Any(a => SwitchName(a) == name);
             object command = new Command();
             void Set(string field, object value) =>
                 typeof(Command).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(command, value);
 
             Set("action", Has("uninstall") ? LaunchAction.Uninstall : Has("layout") ? LaunchAction.Layout : LaunchAction.Install);
             Set("display", Has("quiet") ? Display.None : Has("passive") ? Display.Passive : Display.Full);
-            Set("wzCommandLine", string.Join(" ", given[false]));
+            Set("wzCommandLine", string.Join(" ", args.Where(a => !burnSwitches.Contains(SwitchName(a)))));
             return (Command)command;
         }
     }
