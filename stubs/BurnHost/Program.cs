@@ -1,7 +1,7 @@
 // Stand-in for Burn, the WiX bundle engine, which is a Windows program and not rebuilt here. Like
 // Burn's managed host, it builds the Command from its arguments, creates the bootstrapper application
 // through BootstrapperApplicationFactory in an AppDomain configured by BootstrapperCore.config, calls
-// OnStartup and then runs the engine's work until the application quits.
+// OnStartup and then runs the engine's work until the application quits, then ends the process.
 using System;
 using System.IO;
 using System.Linq;
@@ -40,7 +40,9 @@ namespace BurnHost
             }
 
             engine.Application.OnStartup();
-            return engine.Run();
+            // Burn ends its process after OnShutdown, whatever threads the application still runs.
+            Environment.Exit(engine.Run());
+            return 0;
         }
 
         /// <summary>
