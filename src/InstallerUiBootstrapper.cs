@@ -98,8 +98,9 @@ namespace Ralnelix.Hub.Bootstrap.UI
             }
             catch (Exception ex)
             {
-                // Failures are only logged, and Run then returns.
+                // Burn waits for Quit, so a failure is logged and ends the engine with its code.
                 Engine.Log(LogLevel.Error, ex.ToString());
+                Engine.Quit(ex.HResult);
             }
         }
 

@@ -57,11 +57,13 @@ namespace Ralnelix.Hub.Bootstrap.UI.Tests
             Assert.Equal(1, VersionUtils.CompareTo("27.0.1.0", "27.0.0.9"));
             Assert.Equal(0, VersionUtils.CompareTo("27.0.1", "27.0.1"));
             Assert.Equal(1, VersionUtils.CompareTo("27.0.1.0", string.Empty));
+            Assert.Equal(-1, VersionUtils.CompareTo(string.Empty, "27.0.1.0"));
 
             Assert.Equal("27.1", VersionUtils.ToFormattedString(new Version(27, 1, 0, 0)));
             Assert.Equal("27.1.2", VersionUtils.ToFormattedString(new Version(27, 1, 2, 3)));
             Assert.Equal("27", VersionUtils.ToFormattedString(new Version(27, 0, 5, 0), 2));
             Assert.Equal(string.Empty, VersionUtils.ToFormattedString(null));
+            Assert.Equal("27.1", new Product { CurrentVersion = "27.1" }.CurrentVersionDisplayText);
         }
     }
 }

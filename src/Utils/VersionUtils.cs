@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
 namespace Ralnelix.Hub.Bootstrap.UI.Utils
@@ -10,11 +11,11 @@ namespace Ralnelix.Hub.Bootstrap.UI.Utils
         /// </summary>
         public static int CompareTo(string version1, string version2)
         {
-            // If version2 does not parse it becomes null, and any parsed version compares greater
-            // than null, giving 1.
+            // A version that does not parse becomes null, which compares less than any parsed version
+            // and equal to another null.
             Version.TryParse(version1, out var majorMinorBuildRevision1);
             Version.TryParse(version2, out var majorMinorBuildRevision2);
-            return majorMinorBuildRevision1.CompareTo(majorMinorBuildRevision2);
+            return Comparer<Version>.Default.Compare(majorMinorBuildRevision1, majorMinorBuildRevision2);
         }
 
         /// <summary>
@@ -25,7 +26,8 @@ namespace Ralnelix.Hub.Bootstrap.UI.Utils
         {
             if (version != null)
             {
-                return Regex.Replace(version.ToString(maxFieldCount), @"(\.0)*$", string.Empty);
+                var fieldCount = version.Build < 0 ? 2 : version.Revision < 0 ? 3 : 4;
+                return Regex.Replace(version.ToString(Math.Min(maxFieldCount, fieldCount)), @"(\.0)*$", string.Empty);
             }
             return string.Empty;
         }

@@ -11,7 +11,7 @@ namespace Ralnelix.Hub.Bootstrap.UI.View
         /// Defaults are not passed to the change callbacks, so the editor, placeholder and mask
         /// keep their own settings until a property is set.
         /// </summary>
-        public static readonly DependencyProperty TextProperty = DependencyProperty.Register("Text", typeof(string), typeof(WaterMarkTextBox), new FrameworkPropertyMetadata("N/A", FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnTextChanged));
+        public static readonly DependencyProperty TextProperty = DependencyProperty.Register("Text", typeof(string), typeof(WaterMarkTextBox), new FrameworkPropertyMetadata(string.Empty, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnTextChanged));
         public static readonly DependencyProperty PlaceHolderTextProperty = DependencyProperty.Register("PlaceHolderText", typeof(string), typeof(WaterMarkTextBox), new FrameworkPropertyMetadata("N/A", OnPlaceHolderTextChanged));
         public static readonly DependencyProperty MaskProperty = DependencyProperty.Register("Mask", typeof(string), typeof(WaterMarkTextBox), new FrameworkPropertyMetadata("N/A", OnMaskChanged));
 

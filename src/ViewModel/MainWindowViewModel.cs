@@ -173,7 +173,7 @@ namespace Ralnelix.Hub.Bootstrap.UI.ViewModel
 
         public bool SilentInstall()
         {
-            var silentInstallSettingsFilePath = "SilentInstallSettings.json";
+            var silentInstallSettingsFilePath = Path.Combine(Path.GetDirectoryName(_bootStrapper.Engine.StringVariables["WixBundleOriginalSource"]), "SilentInstallSettings.json");
 
             dynamic silentInstallSettings = JsonConvert.DeserializeObject(File.ReadAllText(silentInstallSettingsFilePath));
 
@@ -350,7 +350,7 @@ namespace Ralnelix.Hub.Bootstrap.UI.ViewModel
         public WizardPageType CurrentWizardPageType => WindowStates[CurrentPageIndex];
 
         public bool IsBack => CurrentPageIndex > 0;
-        public bool IsNext => CurrentPageIndex < WindowStates.Count;
+        public bool IsNext => CurrentPageIndex < WindowStates.Count - 1;
 
         public BootStrapperUpdate BootstrapperUpdate
         {
@@ -1237,6 +1237,8 @@ namespace Ralnelix.Hub.Bootstrap.UI.ViewModel
                 MessageBox.Show(e.Message, InstallerOrUpdaterTitle);
 
                 _bootStrapper.Exit();
+
+                return;
             }
             finally
             {
@@ -1432,6 +1434,8 @@ namespace Ralnelix.Hub.Bootstrap.UI.ViewModel
             if (AllProductsUpToDate)
             {
                 CurrentPageIndex = WindowStates.IndexOf(WizardPageType.Summary);
+
+                return;
             }
 
             PrepareForInstallation();

@@ -22,7 +22,8 @@ namespace BurnHost
         private readonly BlockingCollection<Action> _work = new BlockingCollection<Action>();
         private readonly Dictionary<string, object> _variables = new Dictionary<string, object>
         {
-            ["WixBundleVersion"] = new Version(27, 0, 0, 0)
+            ["WixBundleVersion"] = new Version(27, 0, 0, 0),
+            ["WixBundleOriginalSource"] = typeof(HostEngine).Assembly.Location
         };
         private readonly string[] _packages;
         private readonly List<string> _planned = new List<string>();
