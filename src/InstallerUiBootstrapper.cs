@@ -131,7 +131,7 @@ namespace Ralnelix.Hub.Bootstrap.UI
         {
             // BeginInvoke marshals onto the UI thread and returns without waiting for the box to
             // close.
-            MainWindow.Dispatcher.BeginInvoke(new Action(() => { System.Windows.MessageBox.Show(message, MainWindowViewModel.InstallerOrUpdaterTitle); }), (object[])null);
+            MainWindow.Dispatcher.BeginInvoke(new Action(() => { System.Windows.MessageBox.Show(message, MainWindowViewModel.InstallerOrUpdaterTitle); }));
         }
 
         public void ShowErrorAndClose(string message)
@@ -141,25 +141,25 @@ namespace Ralnelix.Hub.Bootstrap.UI
                 System.Windows.MessageBox.Show(message, MainWindowViewModel.InstallerOrUpdaterTitle);
                 MainWindow.Close();
                 QuitEngine();
-            }), (object[])null);
+            }));
         }
 
         #endregion Bootstrapper Events
 
         public void Exit()
         {
-            MainWindow?.Dispatcher.BeginInvoke(new Action(() => { MainWindow.Close(); }), Array.Empty<object>());
+            MainWindow?.Dispatcher.BeginInvoke(new Action(() => { MainWindow.Close(); }));
             QuitEngine();
         }
 
         public void CloseWindow()
         {
-            MainWindow.Dispatcher.BeginInvoke(new Action(() => { MainWindow.Close(); }), Array.Empty<object>());
+            MainWindow.Dispatcher.BeginInvoke(new Action(() => { MainWindow.Close(); }));
         }
 
         public void ExecuteOnDispatcher(Action body)
         {
-            MainWindow.Dispatcher.BeginInvoke(body, (object[])null);
+            MainWindow.Dispatcher.BeginInvoke(body);
         }
         private void QuitEngine()
         {
