@@ -1190,9 +1190,7 @@ namespace Ralnelix.Hub.Bootstrap.UI.ViewModel
                         return;
                     }
 
-                    string appFolderName = string.Empty;
-
-                    downloadFolder = Path.Combine(dialog.SelectedPath, appFolderName + InstallerOrUpdaterTitle);
+                    downloadFolder = Path.Combine(dialog.SelectedPath, InstallerOrUpdaterTitle);
                 }
 
                 // If downloadFolder already exists, delete downloadFolder and its content after asking for permission

@@ -144,7 +144,7 @@ namespace Ralnelix.Hub.Bootstrap.UI.ViewModel
                 // A package with no matching configuration gets a null licence id, dependencies,
                 // prerequisite and process name, so it starts with Install set to false.
                 var productConfig = packagesBlock.Data.ProductConfigurations.FirstOrDefault(l => l.ProductId.Equals(x.Id, StringComparison.OrdinalIgnoreCase));
-                var product = new Product()
+                return new Product
                 {
                     MainViewModel = MainViewModel,
                     Id = x.Id,
@@ -165,8 +165,6 @@ namespace Ralnelix.Hub.Bootstrap.UI.ViewModel
                     ApplicationProcessName = productConfig?.ApplicationProcessName,
                     InstalledSize = x.InstalledSize
                 };
-
-                return product;
             }));
 
             // Products with a licence id are the selected products. The rest are dependencies,
