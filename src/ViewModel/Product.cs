@@ -25,7 +25,7 @@ namespace Ralnelix.Hub.Bootstrap.UI.ViewModel
         public LaunchAction LaunchAction;
 
         private InstallState _installState;
-        private LicenseState _isValidLicense;
+        private LicenseState _licenseState;
         private double _progress;
         private PackageState _packageState;
         private bool _install;
@@ -80,10 +80,10 @@ namespace Ralnelix.Hub.Bootstrap.UI.ViewModel
 
         public LicenseState LicenseState
         {
-            get { return _isValidLicense; }
+            get { return _licenseState; }
             set
             {
-                _isValidLicense = value;
+                _licenseState = value;
                 OnPropertyChanged(() => LicenseState);
             }
         }
